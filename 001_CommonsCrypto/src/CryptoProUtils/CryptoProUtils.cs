@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using XmlUtils;
 using static Commons.Crypto.MSCryptoAPI.MSCrypto;
 
 namespace Commons.Crypto.CryptoProUtils {
@@ -369,7 +368,7 @@ namespace Commons.Crypto.CryptoProUtils {
         /// <summary>
         /// Получение значения хэш-функции
         /// </summary>
-        public static byte[] GetHashValue(string hashSource, string provider = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", int type = 75, int algorithmId = CryptoProInterop.CALG_GR3411) {
+        public static byte[] GetHashValue(string hashSource, string provider = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", int type = 75, int algorithmId = CryptoProAPI.CALG_GR3411) {
             byte[] hashValue = null;
 
             IntPtr cryptoProvider = IntPtr.Zero;
@@ -387,11 +386,11 @@ namespace Commons.Crypto.CryptoProUtils {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
                     int dwDataLen = 0;
-                    if (!MSCrypto.CryptGetHashParam(hashSession, CryptoProInterop.HP_HASHVAL, null, ref dwDataLen, 0)) {
+                    if (!MSCrypto.CryptGetHashParam(hashSession, CryptoProAPI.HP_HASHVAL, null, ref dwDataLen, 0)) {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
                     hashValue = new byte[dwDataLen];
-                    if (!MSCrypto.CryptGetHashParam(hashSession, CryptoProInterop.HP_HASHVAL, hashValue, ref dwDataLen, 0)) {
+                    if (!MSCrypto.CryptGetHashParam(hashSession, CryptoProAPI.HP_HASHVAL, hashValue, ref dwDataLen, 0)) {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
                 } finally {

@@ -169,6 +169,7 @@ namespace Commons.Crypto.MSCryptoAPI {
 		/// </summary>
 		public const int CRYPT_VERSION_INFORMATION_LEVELS = 0x00000f00;
 		/* Hash parameters */
+		public const int HP_HASHVAL = 0x0002; // hash value
 		public const int HP_HASHSTARTVECT = 8; // Init CSP internal hash state param
 		public const int HP_HASHCOPYVAL = 9; // Get CSP internal hash state copy param 
 		public const int HP_OID = 10; /* set hash OID alternative method */

@@ -433,7 +433,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         XmlElement nodeToVerify = objectValue.ChildNodes.Cast<XmlNode>().FirstOrDefault(item => item.NodeType == XmlNodeType.Element) as XmlElement;
         if (nodeToVerify != null)
         {
-          resultBytes = XmlUtils.XmlUtils.NodeToBinary(nodeToVerify);
+          resultBytes = XmlUtils.NodeToBinary(nodeToVerify);
         }
 
         return resultBytes;

@@ -329,7 +329,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         xmlDocWriter.Flush();
       }
 
-      rawData = XmlUtils.XmlUtils.CutXmlHeader(sortedData.ToString());
+      rawData = XmlUtils.CutXmlHeader(sortedData.ToString());
       if (!String.IsNullOrEmpty(rawData))
       {
         return rawData.Replace("\r", String.Empty);
