@@ -19,22 +19,17 @@ namespace Commons.Crypto.MSCryptoAPI {
 		public const int MY_ENCODING_TYPE = PKCS_7_ASN_ENCODING | X509_ASN_ENCODING;
 
 		public const int AT_KEYEXCHANGE = 1;
-		public const int AT_SIGNATURE = 2;
 		public const uint CRYPT_VERIFYCONTEXT = 0xF0000000;
 		public const uint CRYPT_EXPORTABLE = 0x00000001;
 		public const uint KP_IV = 1;
-		public const uint KP_PADDING = 3;
 		public const int SIMPLEBLOB = 0x1;
 		public const int PUBLICKEYBLOB = 0x6;
 
-		public const uint CMSG_DETACHED_FLAG = 0x00000004;
 		public const uint CMSG_SIGNED = 2;
-		public const uint CMSG_CONTENT_PARAM = 2;
 		public const uint CMSG_SIGNER_AUTH_ATTR_PARAM = 9;
 
 		public const int ERROR_NO_MORE_ITEMS = 259;
 		public const uint CRYPT_E_ATTRIBUTES_MISSING = 0x8009100F;
-		public const int NTE_BAD_SIGNATURE = unchecked((int)0x80090006);
 
 		public const string szOID_RSA_signingTime = "1.2.840.113549.1.9.5";
 
