@@ -4,7 +4,6 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 using NLog.Web;
 using System.ServiceProcess;
 using System.Xml.Serialization;
-using CryptUtils;
 using SignService.Model;
 using System.Collections.Generic;
 using SignService.Properties;

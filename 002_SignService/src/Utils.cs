@@ -436,9 +436,9 @@ namespace SignService
                 string xContent = xDoc?.ToString();
                 if (!string.IsNullOrWhiteSpace(xContent) && certificateBytes != null)
                 {
-                    // Detached signature with no validity start date.
-                    string xSignedContent = SignatureUtils.SignXMLDocument(xContent, certificateBytes, validFrom: null,
-                        isDetachedSignatureRequired: true);
+                    // Certificate checked as of today (no date given), with its trusted chain.
+                    string xSignedContent = SignatureUtils.SignXMLDocument(xContent, certificateBytes, DateToCheck: null,
+                        CheckTrustedChain: true);
                     if (string.IsNullOrEmpty(xSignedContent))
                     {
                         Program.Logger.Error("xml на выходе из подписи пуст");

@@ -1,4 +1,3 @@
-using CryptUtils;
 using SignService.Model;
 
 namespace SignService;

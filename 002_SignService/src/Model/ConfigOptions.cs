@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Windows;
 using System.Xml.Serialization;
-using CryptUtils;
-using XmlUtils;
 
 namespace SignService.Model;
 
