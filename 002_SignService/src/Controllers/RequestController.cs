@@ -43,7 +43,7 @@ public class RequestController : Controller
         }
     }
     [Route("GetToken")]
-    public IActionResult GenerateJwtToken([FromQuery] string pass)
+    public IActionResult GenerateJwtToken([FromQuery] string? pass)
     {
         Program.Logger.Info($"Запрошена авторизация от {Request.HttpContext.Connection.RemoteIpAddress}");
         ClaimsIdentity? claims = Indentity(pass);

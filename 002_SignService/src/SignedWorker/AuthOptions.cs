@@ -3,5 +3,5 @@ using Microsoft.IdentityModel.Tokens;
 namespace SignedWorker;
 class AuthOptions
 {
-    public static SymmetricSecurityKey AuthKey = new SymmetricSecurityKey(Guid.NewGuid().ToByteArray());
+    public static SymmetricSecurityKey AuthKey = new SymmetricSecurityKey(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
 }
