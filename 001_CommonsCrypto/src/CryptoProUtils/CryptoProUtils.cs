@@ -209,7 +209,7 @@ namespace Commons.Crypto.CryptoProUtils {
 
                 uint attrBufferSource = 0;
                 if (!MSCrypto.CryptMsgGetParam(verifyHandle, CMSG_SIGNER_AUTH_ATTR_PARAM, 0, null, ref attrBufferSource)) {
-                    if (Convert.ToUInt32(Marshal.GetLastWin32Error()) == CRYPT_E_ATTRIBUTES_MISSING) {
+                    if ((uint)Marshal.GetLastWin32Error() == CRYPT_E_ATTRIBUTES_MISSING) {
                         signatureDateTime = DateTime.Now;
                         return false;
                     }
