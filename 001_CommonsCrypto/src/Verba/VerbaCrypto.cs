@@ -17,8 +17,11 @@ namespace Commons.Crypto.Verba
         {
             // Encryption is initialised before signing; if SignInit fails the constructor throws
             // after CryptoInit already succeeded, and no instance exists to call CryptoDone.
+            // Until both succeed the finalizer is off: a refused instance must not end the session.
+            GC.SuppressFinalize(this);
             CheckLastError(VerbaAPI.CryptoInit(PathToSecretKeys, PathToBase));
             CheckLastError(VerbaAPI.SignInit(PathToSecretKeys, PathToBase));
+            GC.ReRegisterForFinalize(this);
         }
 
         /// <summary>
@@ -536,6 +539,7 @@ namespace Commons.Crypto.Verba
             // OutBufSize goes in as the message length; the whole array is returned without
             // trimming to the size that comes back.
             CheckLastError(VerbaAPI.SignMemEx(signedBuffer, ref OutBufSize, keyNameBuf));
+            KeyName = keyNameBuf.ToString();
             return signedBuffer;
         }
 
