@@ -67,7 +67,7 @@ public class ServiceTests
     {
         string signatureXml = signature.ToString(SaveOptions.DisableFormatting);
         var document = XElement.Parse(SignatureUtils.VerifyXMLSignature(signatureXml));
-        var certificate = signature.Descendants().Single(e => e.Name.LocalName == "X509Certificate").Value;
+        var certificate = signature.Elements().Single(e => e.Name.LocalName == "KeyInfo").Descendants().Single(e => e.Name.LocalName == "X509Certificate").Value;
         return (new X509Certificate2(Convert.FromBase64String(certificate)).Thumbprint, document);
     }
 
@@ -82,7 +82,8 @@ public class ServiceTests
         const string document = "<Document xmlns=\"urn:test:doc\"><Value>42</Value></Document>";
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.Client.PostAsync("Request/getSignedMessage", Envelope("D1", document))).StatusCode);
         await Authorize(service);
-        var archived = Directory.GetFiles(AppContext.BaseDirectory).Count(f => Path.GetFileName(f).StartsWith("in\\") || Path.GetFileName(f).StartsWith("out\\"));
+        string[] Archive(string folder) => Directory.GetFiles(AppContext.BaseDirectory, "*Test_Message.xml").Where(f => Path.GetFileName(f).StartsWith(folder + "\\")).ToArray();
+        foreach (var file in Archive("in").Concat(Archive("out"))) File.Delete(file);
 
         foreach (var (participant, signer) in new[] { ("D1", declarant.Thumbprint), ("D2", common.Thumbprint) })
         {
@@ -93,7 +94,11 @@ public class ServiceTests
             Assert.Equal(signer, signed.signer);
             Assert.True(XNode.DeepEquals(XElement.Parse(document), signed.document));
         }
-        Assert.Equal(archived + 4, Directory.GetFiles(AppContext.BaseDirectory).Count(f => Path.GetFileName(f).StartsWith("in\\") || Path.GetFileName(f).StartsWith("out\\")));
+        // the archive holds what came in and what went out (one file a second and message type)
+        Assert.All(Archive("in"), file => Assert.DoesNotContain("Signature", File.ReadAllText(file)));
+        Assert.All(Archive("out"), file => Assert.Contains("Signature", File.ReadAllText(file)));
+        Assert.NotEmpty(Archive("in"));
+        Assert.NotEmpty(Archive("out"));
 
         // an inner signed part is taken out of its Signature and signed again before the whole document
         const string inner = "<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><Object Id=\"Object\"><Inner xmlns=\"urn:test:doc\">1</Inner></Object></Signature>";
