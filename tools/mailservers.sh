@@ -2,7 +2,7 @@
 # Real mail servers from Debian for SignService's mail job, on 127.0.0.1 only: Dovecot (IMAP 10143,
 # POP3 10110; plain logins, users from a passwd-file) serving the mailboxes, and Postfix (SMTP 10025)
 # delivering mail for @signservice.test into them. Everything lives in one folder (MAILSERVERS_DIR,
-# default /tmp/signservice-mail); the system's own configuration is left alone.
+# default /tmp/signservice-mail, emptied at each start); the system's own configuration is left alone.
 #   tools/mailservers.sh start [user...]   configure and start; each user is user@signservice.test, password "secret"
 #   tools/mailservers.sh stop              stop what start started
 # Needs root and the packages dovecot-imapd dovecot-pop3d postfix.
@@ -16,6 +16,7 @@ if [ "$1" = stop ]; then stop; exit 0; fi
 [ "$1" = start ] || { echo "usage: $0 start [user...] | stop" >&2; exit 2; }
 shift
 stop
+rm -rf "$dir"
 id vmail >/dev/null 2>&1 || useradd --system --no-create-home --shell /usr/sbin/nologin vmail
 uid=$(id -u vmail); gid=$(id -g vmail)
 mkdir -p "$dir/mail" "$dir/run" "$dir/postfix"
