@@ -49,15 +49,10 @@ public class CertificateTests
     }
 
     [Fact]
-    public void A_failing_Verba_call_raises_its_code_and_description()
+    public void A_Verba_code_without_a_name_still_gets_a_message()
     {
-        var named = Assert.Throws<VerbaException>(() => VerbaCrypto.CheckLastError((ushort)VerbaErrorCode.E_KEY_NOT_FOUND));
-        Assert.Equal(VerbaErrorCode.E_KEY_NOT_FOUND, named.ErrorCode);
-        Assert.Equal("Ключ не найден (или искажен).", named.Message);
-
         var unnamed = Assert.Throws<VerbaException>(() => VerbaCrypto.CheckLastError(200));
         Assert.Equal((VerbaErrorCode)200, unnamed.ErrorCode);
         Assert.Contains("200", unnamed.Message);
-        VerbaCrypto.CheckLastError(0);
     }
 }

@@ -38,11 +38,26 @@ public static class TestCertificates
         return certificate;
     }
 
+    private static readonly List<X509Certificate2> added = [];
+
+    /// <summary>Adds to CurrentUser My; the test run takes its certificates out again when it ends</summary>
     public static void AddToStore(X509Certificate2 certificate)
     {
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
         store.Add(certificate);
+        lock (added)
+        {
+            if (added.Count == 0) AppDomain.CurrentDomain.ProcessExit += (_, _) => RemoveAdded();
+            added.Add(certificate);
+        }
+    }
+
+    private static void RemoveAdded()
+    {
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        lock (added) store.RemoveRange(new X509Certificate2Collection(added.ToArray()));
     }
 
     public static X509Certificate2 MakeRsa(DateTimeOffset notBefore, DateTimeOffset notAfter)
