@@ -44,9 +44,25 @@ public abstract class MailWorker : ImailWorker
     public abstract void Process();
 
     /// <summary>
+    /// Берет письмо из ящика и обрабатывает; обработанное удаляет, при ошибке пишет в журнал и оставляет
+    /// </summary>
+    protected void Take(Func<MimeMessage> fetch, Action delete)
+    {
+        try
+        {
+            Handle(fetch());
+            delete();
+        }
+        catch (Exception ex)
+        {
+            Program.Logger.Error(ex, $"{option.NameMailOption}: ошибка обработки письма");
+        }
+    }
+
+    /// <summary>
     /// Обрабатывает письмо; после возврата его можно удалять. Ошибка отправки выбрасывается, письмо остается в ящике
     /// </summary>
-    protected void Handle(MimeMessage message)
+    private void Handle(MimeMessage message)
     {
         var attachment = message.Attachments.OfType<MimePart>().FirstOrDefault();
         string xml = message.TextBody ?? string.Empty;
@@ -96,15 +112,7 @@ public class ImapWorker : MailWorker
         client.Inbox.Open(FolderAccess.ReadWrite);
         foreach (var uid in client.Inbox.Search(SearchQuery.All))
         {
-            try
-            {
-                Handle(client.Inbox.GetMessage(uid));
-                client.Inbox.AddFlags(uid, MessageFlags.Deleted, true);
-            }
-            catch (Exception ex)
-            {
-                Program.Logger.Error(ex, $"{option.NameMailOption}: ошибка обработки письма");
-            }
+            Take(() => client.Inbox.GetMessage(uid), () => client.Inbox.AddFlags(uid, MessageFlags.Deleted, true));
         }
         client.Inbox.Expunge();
         client.Disconnect(true);
@@ -122,15 +130,8 @@ public class Pop3Worker : MailWorker
         client.Authenticate(option.User, option.Password);
         for (int i = 0; i < client.Count; i++)
         {
-            try
-            {
-                Handle(client.GetMessage(i));
-                client.DeleteMessage(i);
-            }
-            catch (Exception ex)
-            {
-                Program.Logger.Error(ex, $"{option.NameMailOption}: ошибка обработки письма");
-            }
+            int index = i;
+            Take(() => client.GetMessage(index), () => client.DeleteMessage(index));
         }
         client.Disconnect(true);
     }

@@ -99,9 +99,9 @@ public class MailTests : IClassFixture<MailServers>
             Assert.Equal("envelope.xml", attachment.FileName);
             using var content = new MemoryStream();
             attachment.Content.DecodeTo(content);
-            var signature = XElement.Parse(Encoding.UTF8.GetString(content.ToArray())).Elements().Single(e => e.Name.LocalName == "Body").Elements().Single();
-            var verified = Commons.Crypto.CryptoProUtils.CryptoAPI.SignatureUtils.VerifyXMLSignature(signature.ToString(SaveOptions.DisableFormatting));
-            Assert.True(XNode.DeepEquals(XElement.Parse(document), XElement.Parse(verified)));
+            var verified = ServiceTests.VerifyBody(Encoding.UTF8.GetString(content.ToArray()));
+            Assert.Equal(common.Thumbprint, verified.signer);
+            Assert.True(XNode.DeepEquals(XElement.Parse(document), verified.document));
             Assert.Contains(log.Logs, line => line.Contains("\"bad\""));
         }
         NLog.LogManager.Configuration!.RemoveTarget(log.Name);

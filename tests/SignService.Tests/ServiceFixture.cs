@@ -16,13 +16,11 @@ public sealed class RunningService : IAsyncDisposable
 {
     private readonly IHost host;
     public readonly HttpClient Client;
-    public readonly int Port;
 
-    private RunningService(IHost host, HttpClient client, int port)
+    private RunningService(IHost host, HttpClient client)
     {
         this.host = host;
         Client = client;
-        Port = port;
     }
 
     public static int FreePort()
@@ -51,7 +49,7 @@ public sealed class RunningService : IAsyncDisposable
         await host.StartAsync();
         string scheme = options.UseHTTPS ? "https" : "http";
         var client = new HttpClient(handler ?? new HttpClientHandler()) { BaseAddress = new Uri($"{scheme}://127.0.0.1:{options.Port}/") };
-        return new RunningService(host, client, options.Port);
+        return new RunningService(host, client);
     }
 
     public async Task<HttpResponseMessage> GetToken(string password) =>

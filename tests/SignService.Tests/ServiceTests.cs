@@ -62,7 +62,7 @@ public class ServiceTests
         service.Client.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Bearer", await (await service.GetToken("secret")).Content.ReadAsStringAsync());
 
-    /// <summary>The Signature an answer's Body holds, checked: its signer's thumbprint and the document it gives back</summary>
+    /// <summary>A Signature checked: its signer's thumbprint and the document it gives back</summary>
     private static (string signer, XElement document) Verify(XElement signature)
     {
         string signatureXml = signature.ToString(SaveOptions.DisableFormatting);
@@ -70,6 +70,10 @@ public class ServiceTests
         var certificate = signature.Elements().Single(e => e.Name.LocalName == "KeyInfo").Descendants().Single(e => e.Name.LocalName == "X509Certificate").Value;
         return (new X509Certificate2(Convert.FromBase64String(certificate)).Thumbprint, document);
     }
+
+    /// <summary>The Signature a signed envelope's Body holds, checked as Verify does</summary>
+    internal static (string signer, XElement document) VerifyBody(string envelope) =>
+        Verify(XElement.Parse(envelope).Elements().Single(e => e.Name.LocalName == "Body").Elements().Single());
 
     [Fact]
     public async Task GetSignedMessage_signs_the_Body_by_the_declarants_certificate_or_the_common_one()
@@ -89,8 +93,7 @@ public class ServiceTests
         {
             var answer = await service.Client.PostAsync("Request/getSignedMessage", Envelope(participant, document));
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-            var body = XElement.Parse(await answer.Content.ReadAsStringAsync()).Elements().Single(e => e.Name.LocalName == "Body");
-            var signed = Verify(body.Elements().Single());
+            var signed = VerifyBody(await answer.Content.ReadAsStringAsync());
             Assert.Equal(signer, signed.signer);
             Assert.True(XNode.DeepEquals(XElement.Parse(document), signed.document));
         }
@@ -103,7 +106,7 @@ public class ServiceTests
         // an inner signed part is taken out of its Signature and signed again before the whole document
         const string inner = "<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><Object Id=\"Object\"><Inner xmlns=\"urn:test:doc\">1</Inner></Object></Signature>";
         var nested = await service.Client.PostAsync("Request/getSignedMessage", Envelope("D1", $"<Document xmlns=\"urn:test:doc\"><Part>{inner}</Part></Document>"));
-        var outer = Verify(XElement.Parse(await nested.Content.ReadAsStringAsync()).Elements().Single(e => e.Name.LocalName == "Body").Elements().Single());
+        var outer = VerifyBody(await nested.Content.ReadAsStringAsync());
         var innerSigned = Verify(outer.document.Elements().Single().Elements().Single());
         Assert.Equal(declarant.Thumbprint, innerSigned.signer);
         Assert.Equal("Inner", innerSigned.document.Name.LocalName);
