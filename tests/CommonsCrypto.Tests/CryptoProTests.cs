@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using Commons.Crypto.CryptoProUtils;
 using Commons.Crypto.CryptoProUtils.CryptoAPI;
 using Commons.Crypto.MSCryptoAPI;
@@ -16,7 +17,7 @@ public class CryptoProTests
     private const string Document = "<Doc xmlns=\"urn:test\"><Item Id=\"1\">Text 42</Item></Doc>";
 
     [Fact]
-    public void A_signed_XML_document_verifies_and_a_changed_or_unsigned_one_is_refused()
+    public void A_signed_XML_document_verifies_and_a_changed_forged_expired_or_unsigned_one_is_refused()
     {
         var certificate = TestCertificates.MakeGost("C1 signer");
 
@@ -25,6 +26,13 @@ public class CryptoProTests
 
         var changed = Assert.Throws<EDocumentBadFormed>(() => SignatureUtils.VerifyXMLSignature(signed.Replace("Text 42", "Text 43")));
         Assert.IsType<ESignatureNotValid>(changed.InnerException);
+        // text changed and its digest recomputed (by signing it), the old SignatureValue kept
+        string forged = Regex.Replace(SignatureUtils.SignXMLDocument(Document.Replace("Text 42", "Text 43"), certificate.RawData),
+            "<SignatureValue>[^<]*</SignatureValue>", Regex.Match(signed, "<SignatureValue>[^<]*</SignatureValue>").Value);
+        var forgedError = Assert.Throws<EDocumentBadFormed>(() => SignatureUtils.VerifyXMLSignature(forged));
+        Assert.IsType<ESignatureNotValid>(forgedError.InnerException);
+        var expired = Assert.Throws<EDocumentBadFormed>(() => SignatureUtils.VerifyXMLSignature(signed, DateTime.Today.AddDays(31)));
+        Assert.IsType<ENoCertificateFound>(expired.InnerException);
         var unsigned = Assert.Throws<EDocumentBadFormed>(() => SignatureUtils.VerifyXMLSignature(Document));
         Assert.IsType<EDocumentNotSigned>(unsigned.InnerException);
 

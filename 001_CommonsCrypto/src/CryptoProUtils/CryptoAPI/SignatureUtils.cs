@@ -424,6 +424,11 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         GC.SuppressFinalize(signerCert);
 
         string signedInfo = XMLSignatureNormalizer.NormalizeXMLDocument(srcDoc.DocumentElement.SelectSingleNode("./Signature:SignedInfo", currentNSMgr).OuterXml);
+        CryptoProUtils.CheckCertificateValidity(signerCert, DateToCheck ?? DateTime.Today, CheckTrustedChain);
+        if (!CryptoProUtils.VerifyFileParts(dataSignature, signedInfo, ref signerCert))
+        {
+          throw new ESignatureNotValid("Подпись элемента \"SignedInfo\" не соответствует сертификату подписанта");
+        }
         XmlNode objectValue = srcDoc.DocumentElement.SelectSingleNode("./Signature:Object", currentNSMgr);
         if (objectValue == null)
         {
