@@ -46,13 +46,15 @@ public class MailTests : IClassFixture<MailServers>
         smtp.Disconnect(true);
     }
 
-    private static List<MimeMessage> Mailbox(string user)
+    /// <summary>The messages, read only when their count is the one awaited (the service may be deleting them)</summary>
+    private static List<MimeMessage>? Mailbox(string user, Func<int, bool>? count = null)
     {
         using var imap = new ImapClient();
         imap.Connect("127.0.0.1", 10143, false);
         imap.Authenticate(user, "secret");
         imap.Inbox.Open(FolderAccess.ReadOnly);
-        var messages = Enumerable.Range(0, imap.Inbox.Count).Select(i => imap.Inbox.GetMessage(i)).ToList();
+        int n = imap.Inbox.Count;
+        var messages = count == null || count(n) ? Enumerable.Range(0, n).Select(i => imap.Inbox.GetMessage(i)).ToList() : null;
         imap.Disconnect(true);
         return messages;
     }
@@ -61,8 +63,8 @@ public class MailTests : IClassFixture<MailServers>
     {
         for (var until = DateTime.Now.AddSeconds(20); DateTime.Now < until; await Task.Delay(250))
         {
-            var messages = Mailbox(user);
-            if (count(messages.Count)) return messages;
+            var messages = Mailbox(user, count);
+            if (messages != null) return messages;
         }
         throw new TimeoutException($"mailbox {user}");
     }
