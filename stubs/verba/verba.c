@@ -19,13 +19,15 @@
  *                       | SHA-256("spr", signer's secret key, each <series>*.pub by name: name, content) (32)
  * Encrypted data (37 bytes, 48 a recipient, then the data under AES-256-CTR with the content key and IV):
  *   "VbCR" | sender's id (11) | recipients (2) | IV (16) | SHA-256(content key, data), 4 bytes;
- *   a recipient: id (12) | content key XOR SHA-256(recipient's public value, IV, sender's id) (32)
- *   | SHA-256(content key), 4 bytes. A recipient decrypts with its own secret key; other keys are refused.
+ *   a recipient: id (12) | content key XOR SHA-256(recipient's public value, IV, sender's public value) (32)
+ *   | SHA-256(content key), 4 bytes. A recipient decrypts with its own secret key and the sender's public
+ *   key; other keys are refused.
  * Signed data: data, 87 bytes a signature, an 11-byte tail "VbSIGN" | signatures (1) | data length (4).
  *   A signature: signer's id (13) | date, seconds since 1970 (4)
  *   | SHA-256(signer's public value, the id and date, data) (32) | zeros (38).
  *   A separate signature: one signature and the tail, the document's length in it (98 bytes).
- *   Signing uses the session's signature key, whatever name is passed, and writes that key's id back.
+ *   Signing uses the session's signature key; a name passed in must be its id (else E_KEY_NOT_FOUND), and
+ *   that key's id is written back.
  *   Check status of a signature: 0 good, 1 data changed, 2 signer's public key not in the directory
  *   (check_file_sign_ex: not among the keys given).
  * Imito: the first 4 bytes of SHA-256(key, data); the key: SHA-256 of the two public values, lower number
@@ -330,9 +332,9 @@ static void ctr(const B *k, const B *iv, B *buf, size_t n)
     for (size_t o = 0; o < n; o += 1 << 30) EVP_EncryptUpdate(c, buf + o, &l, buf + o, n - o < 1u << 30 ? (int)(n - o) : 1 << 30);
     EVP_CIPHER_CTX_free(c);
 }
-static void kek(B *out, const B *pub, const B *head)   /* a recipient's key for the content key */
+static void kek(B *out, const B *pub, const B *head, const B *spub)   /* a recipient's key for the content key */
 {
-    EVP_MD_CTX *c = h0(); h1(c, pub, 32); h1(c, head + 17, 16); h1(c, head + 4, 11); h2(c, out);
+    EVP_MD_CTX *c = h0(); h1(c, pub, 32); h1(c, head + 17, 16); h1(c, spub, 32); h2(c, out);
 }
 static W encrypt(const B *in, size_t n, B *out, const char *from, B **keys, unsigned cnt)
 {
@@ -344,7 +346,7 @@ static W encrypt(const B *in, size_t n, B *out, const char *from, B **keys, unsi
     memcpy(out, "VbCR", 4); memset(out + 4, 0, 11); memcpy(out + 4, k->id, 10); out[15] = cnt; out[16] = cnt >> 8;
     sha(h, ck, 32, in, n); memcpy(out + 33, h, 4);
     for (unsigned i = 0; i < cnt; i++) {
-        r = out + HEAD + REC * i; memcpy(r, keys[i], 12); kek(h, keys[i] + 15, out);
+        r = out + HEAD + REC * i; memcpy(r, keys[i], 12); kek(h, keys[i] + 15, out, k->pub);
         for (int j = 0; j < 32; j++) r[12 + j] = ck[j] ^ h[j];
         sha(h, ck, 32, "", 0); memcpy(r + 44, h, 4);
     }
@@ -356,14 +358,15 @@ static W header(const B *b, size_t n, unsigned *cnt, W notenc)
     if (n < HEAD || memcmp(b, "VbCR", 4) || !(*cnt = b[15] | b[16] << 8)) return notenc;
     return n < HEAD + REC * (size_t)*cnt ? E_MEM_LENGTH : 0;
 }
-static W decrypt(B *b, size_t *n, const char *abonent, W notenc)   /* in place */
+static W decrypt(B *b, size_t *n, const char *abonent, const B *spk, W notenc)   /* in place; spk: the sender's key */
 {
     key *k; unsigned cnt; B ck[32], h[32], *r = NULL, *t; size_t hd; W e = own('E', &k);
     if (e || (e = header(b, *n, &cnt, notenc))) return e;
+    if (!pk_ok(spk)) return E_PARAM;
     if (!abonent || !*abonent) abonent = k->id;
     for (unsigned i = 0; i < cnt && !r; i++) if (SAME(b + HEAD + REC * i, 12, abonent)) r = b + HEAD + REC * i;
     if (!r) return E_KEY_NOT_FOUND;
-    kek(h, k->pub, b);
+    kek(h, k->pub, b, spk + 15);
     for (int j = 0; j < 32; j++) ck[j] = r[12 + j] ^ h[j];
     sha(h, ck, 32, "", 0);
     if (memcmp(h, r + 44, 4)) return E_KEY_NOT_FOUND;
@@ -404,9 +407,9 @@ API W EnCryptFileEx(const char *in, const char *out, const char *from, B **keys,
     free(b); free(o);
     return e;
 }
-API W DeCryptMemEx(B *buf, uint32_t *leng, const char *abonent, const B *pub_key)   /* pub_key: a key sent */
-{   /* with the data, which this stand-in never sends: not used */
-    size_t n = *leng; W e = decrypt(buf, &n, abonent, E_MEM_NOT_ENCRYPTED);
+API W DeCryptMemEx(B *buf, uint32_t *leng, const char *abonent, const B *pub_key)   /* pub_key: the sender's */
+{
+    size_t n = *leng; W e = decrypt(buf, &n, abonent, pub_key, E_MEM_NOT_ENCRYPTED);
     if (!e) *leng = n;
     return e;
 }
@@ -414,7 +417,7 @@ API W DeCryptFileEx(const char *in, const char *out, const char *abonent, const 
 {
     B *b; size_t n; W e = rd(in, &b, &n, 0);
     if (e) return e;
-    if (!(e = decrypt(b, &n, abonent, E_FILE_NOT_ENCRYPTED))) e = wr(out, b, n);
+    if (!(e = decrypt(b, &n, abonent, pub_key, E_FILE_NOT_ENCRYPTED))) e = wr(out, b, n);
     free(b);
     return e;
 }
@@ -450,7 +453,7 @@ static void digest(B *out, const B *pub, const B *rec, const B *data, size_t n)
 }
 static W sign(const B *data, size_t n, B *rec, char *name)   /* a signature, and the signer's id in name */
 {
-    key *k; W e = own('S', &k);
+    key *k; W e = ownid('S', name, &k);
     if (e) return e;
     memset(rec, 0, SIG); memcpy(rec, k->id, 13); put32(rec + 13, (uint32_t)time(NULL)); digest(rec + 17, k->pub, rec, data, n);
     if (name) strcpy(name, k->id);

@@ -8,15 +8,19 @@ namespace CommonsCrypto.Tests;
 public class CertificateTests
 {
     [Fact]
-    public void CheckCertificateValidity_refuses_an_expired_certificate_and_passes_a_current_one()
+    public void CheckCertificateValidity_refuses_an_expired_or_untrusted_certificate_and_passes_a_current_trusted_one()
     {
         var expired = TestCertificates.MakeRsa(DateTimeOffset.Now.AddDays(-30), DateTimeOffset.Now.AddDays(-1));
         var current = TestCertificates.MakeRsa(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        var untrusted = TestCertificates.MakeRsa(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        TestCertificates.AddToStore(current);
 
         var error = Assert.Throws<ENoCertificateFound>(() => CryptoProUtils.CheckCertificateValidity(expired, DateTime.Today));
         Assert.Contains("устарел", error.Message);
         CryptoProUtils.CheckCertificateValidity(current, DateTime.Today);
         Assert.Throws<ENoCertificateFound>(() => CryptoProUtils.CheckCertificateValidity(current, DateTime.Today.AddDays(-10)));
+        Assert.Throws<ENoCertificateFound>(() => CryptoProUtils.CheckCertificateValidity(untrusted, DateTime.Today));
+        CryptoProUtils.CheckCertificateValidity(untrusted, DateTime.Today, CheckTrustedChain: false);
     }
 
     [Fact]

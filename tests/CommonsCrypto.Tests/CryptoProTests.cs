@@ -14,7 +14,7 @@ namespace CommonsCrypto.Tests;
 /// </summary>
 public class CryptoProTests
 {
-    private const string Document = "<Doc xmlns=\"urn:test\"><Item Id=\"1\">Text 42</Item></Doc>";
+    private const string Document = "<Doc xmlns=\"urn:test\"><Item Id=\"1\" Note=\"a &amp; b &lt; c\">Text 42</Item></Doc>";
 
     [Fact]
     public void A_signed_XML_document_verifies_and_a_changed_forged_expired_or_unsigned_one_is_refused()

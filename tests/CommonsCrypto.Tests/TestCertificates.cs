@@ -6,7 +6,8 @@ namespace CommonsCrypto.Tests;
 
 /// <summary>
 /// Certificates for the tests: GOST ones made by openssl with the gost engine (OPENSSL_CONF),
-/// added to the CurrentUser My store, their keys put into the stand-in's key folder (CRYPTOAPI_KEYS).
+/// added to the CurrentUser My and Root stores (self-signed, each is its own trusted root, so each gets a
+/// name of its own: a chain finds its root by name), their keys put into the stand-in's key folder (CRYPTOAPI_KEYS).
 /// </summary>
 public static class TestCertificates
 {
@@ -25,7 +26,7 @@ public static class TestCertificates
     public static X509Certificate2 MakeGost(string subject, string algorithm = "gost2012_256", bool install = true)
     {
         string dir = Directory.CreateTempSubdirectory("gost").FullName;
-        Openssl($"req -x509 -newkey {algorithm} -pkeyopt paramset:A -nodes -keyout key.pem -out cert.pem -subj \"/CN={subject}\" -days 30", dir);
+        Openssl($"req -x509 -newkey {algorithm} -pkeyopt paramset:A -nodes -keyout key.pem -out cert.pem -subj \"/CN={subject} {Guid.NewGuid():N}\" -days 30", dir);
         var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(dir, "cert.pem")));
         if (install)
         {
@@ -40,12 +41,17 @@ public static class TestCertificates
 
     private static readonly List<X509Certificate2> added = [];
 
-    /// <summary>Adds to CurrentUser My; the test run takes its certificates out again when it ends</summary>
+    private static readonly StoreName[] stores = [StoreName.My, StoreName.Root];
+
+    /// <summary>Adds to CurrentUser My and Root; the test run takes its certificates out again when it ends</summary>
     public static void AddToStore(X509Certificate2 certificate)
     {
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(certificate);
+        foreach (var name in stores)
+        {
+            using var store = new X509Store(name, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(certificate);
+        }
         lock (added)
         {
             if (added.Count == 0) AppDomain.CurrentDomain.ProcessExit += (_, _) => RemoveAdded();
@@ -55,15 +61,18 @@ public static class TestCertificates
 
     private static void RemoveAdded()
     {
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        lock (added) store.RemoveRange(new X509Certificate2Collection(added.ToArray()));
+        foreach (var name in stores)
+        {
+            using var store = new X509Store(name, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            lock (added) store.RemoveRange(new X509Certificate2Collection(added.ToArray()));
+        }
     }
 
     public static X509Certificate2 MakeRsa(DateTimeOffset notBefore, DateTimeOffset notAfter)
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=RSA test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest($"CN=RSA test {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         return request.CreateSelfSigned(notBefore, notAfter);
     }
 }

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using Commons.Crypto.Verba;
@@ -62,7 +63,16 @@ public sealed class VerbaTests : IDisposable
         Assert.Equal(A, verba.GetCurrID(true));
         verba.Dispose();
         Assert.Equal(VerbaErrorCode.E_INIT, Code(() => verba.GetCurrID(true)));
+
+        // an instance left to its finalizer after another one ended the session: its failing shutdown stays there
+        LeaveToFinalizer();
+        new VerbaCrypto(Folder(A), dir).Dispose();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LeaveToFinalizer() => _ = new VerbaCrypto(Folder(A), dir);
 
     [Fact]
     public void Encrypted_buffer_and_file_open_for_a_listed_recipient_only()
@@ -102,7 +112,7 @@ public sealed class VerbaTests : IDisposable
         byte[] data = Encoding.UTF8.GetBytes("Подписанный документ"), other = Encoding.UTF8.GetBytes("Другой документ");
         string doc = FileOf("doc", data), signedFile = Path.Combine(root, "doc.signed"), separate = Path.Combine(root, "doc.sig");
         using var verba = new VerbaCrypto(Folder(A), dir);
-        string signer = "any name";
+        string signer = "";
         byte[] signed = verba.SignMemEx(data, true, ref signer);
         Assert.Equal(A + "01", signer);
         var status = Assert.Single(verba.check_mem_sign(signed));

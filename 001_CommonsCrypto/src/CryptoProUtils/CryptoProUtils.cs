@@ -75,14 +75,11 @@ namespace Commons.Crypto.CryptoProUtils {
             CRYPT_SIGN_MESSAGE_PARA SignPara = new CRYPT_SIGN_MESSAGE_PARA { cbSize = Marshal.SizeOf(typeof(CRYPT_SIGN_MESSAGE_PARA)),
                 dwMsgEncodingType = MY_ENCODING_TYPE, pSigningCert = certificate.Handle, HashAlgorithm = { pszObjId = CryptoProUtils.GetPublicKeyHashAlgorithm(certificate) } };
 
+            GCHandle handle = default;
             if (AttachCertificateToSigned) {
                 SignPara.cMsgCert = 1;
-                GCHandle handle = GCHandle.Alloc(certificate.Handle, GCHandleType.Pinned);
-                try {
-                    SignPara.rgpMsgCert = handle.AddrOfPinnedObject();
-                } finally {
-                    handle.Free();
-                }
+                handle = GCHandle.Alloc(certificate.Handle, GCHandleType.Pinned);
+                SignPara.rgpMsgCert = handle.AddrOfPinnedObject();
             }
             IntPtr xmlDataPtr = Marshal.StringToHGlobalAnsi(xmlContent);
             try {
@@ -98,6 +95,7 @@ namespace Commons.Crypto.CryptoProUtils {
                 }
             } finally {
                 Marshal.FreeHGlobal(xmlDataPtr);
+                if (handle.IsAllocated) handle.Free();
             }
 
             GC.KeepAlive(certificate);
@@ -318,6 +316,7 @@ namespace Commons.Crypto.CryptoProUtils {
             }
             badSignature = false;
             revoked = false;
+            bool untrustedRoot = false;
             if (CheckTrustedChain) {
                 foreach (X509ChainStatus chainStatus in certificateChain.ChainStatus) {
                     if (chainStatus.Status == X509ChainStatusFlags.NotSignatureValid) {
@@ -330,10 +329,15 @@ namespace Commons.Crypto.CryptoProUtils {
                         stringBuilder.AppendLine(chainStatus.StatusInformation);
                         break;
                     }
+                    if (chainStatus.Status == X509ChainStatusFlags.UntrustedRoot) {
+                        untrustedRoot = true;
+                        stringBuilder.AppendLine(chainStatus.StatusInformation);
+                        break;
+                    }
                 }
             }
             ErrorText = stringBuilder.ToString();
-            return !(badSignature || timeNotValid || revoked);
+            return !(badSignature || timeNotValid || revoked || untrustedRoot);
         }
 
         /// <summary>
@@ -548,6 +552,9 @@ namespace Commons.Crypto.CryptoProUtils {
             if (!MSCrypto.CryptExportKey(publicKey, IntPtr.Zero, PUBLICKEYBLOB, 0, dataBuffer, ref dataLength)) {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
+            if (!MSCrypto.CryptDestroyKey(publicKey)) {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
 
             return dataBuffer;
         }
@@ -654,6 +661,9 @@ namespace Commons.Crypto.CryptoProUtils {
                 byte[] recepientPublicKey = GetPublicKeyBLOB(provClient, recepientCertificate);
                 sessionKey = EncryptSessionKey(provClient, sessionKeyAsHandle, recepientPublicKey);
             } finally {
+                if (!MSCrypto.CryptDestroyKey(sessionKeyAsHandle)) {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
                 if (canRelease) EndCryptSession(ref provClient);
             }
             GC.KeepAlive(recepientCertificate);
@@ -687,7 +697,7 @@ namespace Commons.Crypto.CryptoProUtils {
                     }
                 }
             } finally {
-                if (!MSCrypto.CryptReleaseContext(provRecipient, 0)) {
+                if (canRelease && !MSCrypto.CryptReleaseContext(provRecipient, 0)) {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
             }

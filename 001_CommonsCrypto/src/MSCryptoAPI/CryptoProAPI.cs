@@ -113,7 +113,7 @@ namespace Commons.Crypto.MSCryptoAPI {
 		//* Симметричный ключ на ключе дивесификации KEK2.1 для Крипто-Про 2.0, 2.2
 		public const int CALG_SIMMETRYKEY = (0x6000 | 0x600 | ALG_SID_G28147);
 		//* Алгоритмы, используемые протоколом TLS1
-		public const int CALG_TLS1_MASTER_HASH = 0x8002;
+		public const int CALG_TLS1_MASTER_HASH = (0x8000 | 32);
 		/// <summary>
 		/// 0x6000 | 0xC00 | 3 gives 0x6C03, and the encryption key with sub-id 7 gives 0x6C07.
 		/// </summary>
@@ -262,7 +262,7 @@ namespace Commons.Crypto.MSCryptoAPI {
 		public const string OID_ECCTest3410 = "1.2.643.2.2.35.0";
 		public const string OID_ECCSignDHPRO = "1.2.643.2.2.35.1";
 		public const string OID_ECCSignDHOSCAR = "1.2.643.2.2.35.2";
-		public const string OID_ECCSignDHVar_1 = ":1.2.643.2.2.35.3";
+		public const string OID_ECCSignDHVar_1 = "1.2.643.2.2.35.3";
 		//* ECc DH OIDs
 		public const string OID_ElSgDH3410 = "1.2.643.2.2.36.0";
 		/// <summary>

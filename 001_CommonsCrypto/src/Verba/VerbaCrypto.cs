@@ -83,16 +83,16 @@ namespace Commons.Crypto.Verba
             // Each recipient key is copied into its own unmanaged 304-byte block, because the
             // native call takes an array of pointers.
             IntPtr[] openKeys = new IntPtr[OpenKeyIDs.Length];
-            // If ExtractKey throws partway through, the blocks already allocated are outside the
-            // try below and are not freed.
-            for (int i = 0; i < OpenKeyIDs.Length; i++)
-            {
-                var openKeyBuf = ExtractKey(BasePathToOpenKey, OpenKeyIDs[i]);
-                openKeys[i] = Marshal.AllocHGlobal(304);
-                Marshal.Copy(openKeyBuf, 0, openKeys[i], 304);
-            }
             try
             {
+                // If ExtractKey throws partway through, the blocks already allocated are freed
+                // below; the rest are still zero, which FreeHGlobal ignores.
+                for (int i = 0; i < OpenKeyIDs.Length; i++)
+                {
+                    var openKeyBuf = ExtractKey(BasePathToOpenKey, OpenKeyIDs[i]);
+                    openKeys[i] = Marshal.AllocHGlobal(304);
+                    Marshal.Copy(openKeyBuf, 0, openKeys[i], 304);
+                }
                 // The recipient count is narrowed to ushort; Convert.ToUInt16 throws
                 // OverflowException above 65535 recipients, and the finally still frees the keys.
                 CheckLastError(VerbaAPI.EnCryptFileEx(FileInName, FileOutName, SenderKeyID, openKeys, Convert.ToUInt16(OpenKeyIDs.Length), 0));
@@ -117,15 +117,15 @@ namespace Commons.Crypto.Verba
                 SenderKeyID = GetCurrID(true);
             
             IntPtr[] openKeys = new IntPtr[OpenKeyIDs.Length];
-            for (int i = 0; i < OpenKeyIDs.Length; i++)
-            {
-                var openKeyBuf = ExtractKey(BasePathToOpenKey, OpenKeyIDs[i]);
-                openKeys[i] = Marshal.AllocHGlobal(304);
-                Marshal.Copy(openKeyBuf, 0, openKeys[i], 304);
-            }
-            
             try
             {
+                for (int i = 0; i < OpenKeyIDs.Length; i++)
+                {
+                    var openKeyBuf = ExtractKey(BasePathToOpenKey, OpenKeyIDs[i]);
+                    openKeys[i] = Marshal.AllocHGlobal(304);
+                    Marshal.Copy(openKeyBuf, 0, openKeys[i], 304);
+                }
+            
                 // bufInOutSize goes in as the plain length and may come back changed, but the
                 // whole preallocated array is returned untrimmed.
                 CheckLastError(VerbaAPI.EnCryptMemEx(Buffer, ref bufInOutSize, encryptedBuffer, SenderKeyID, openKeys, Convert.ToUInt16(OpenKeyIDs.Length), 0));
@@ -239,9 +239,9 @@ namespace Commons.Crypto.Verba
 
         public byte[] DecryptBuffer(byte[] EncryptedBuf, String AbonentID, String BasePathToOpenKey)
         {
-            // The key looked up is the one for AbonentID itself, not a sender ID read from the
-            // buffer as DecryptFile does.
-            var openKeyBuf = ExtractKey(BasePathToOpenKey, AbonentID); // берём открытый ключ, соответствующий найденному AbonentID-у
+            // The sender's public key is needed to decrypt, so the sender ID is first read from
+            // the buffer, as DecryptFile does.
+            var openKeyBuf = ExtractKey(BasePathToOpenKey, GetMemSenderID(EncryptedBuf)); // берём открытый ключ отправителя
             
             uint InOutSize = Convert.ToUInt32(EncryptedBuf.Length);
             // Decryption works in place: InOutSize goes in as the ciphertext length and comes back
@@ -350,9 +350,9 @@ namespace Commons.Crypto.Verba
 
         public void SignFileSeparate(string SourceFileName, string SignatureFileName, ref String KeyIdentifier)
         {
-            StringBuilder _KeyIdentifier = new StringBuilder(KeyIdentifier);
-            // The ID ends up in the builder twice: once from the constructor and once from this
-            // Append.
+            // The builder starts empty, with room for a signature key ID, and the caller's ID is
+            // appended once.
+            StringBuilder _KeyIdentifier = new StringBuilder(13);
             if (!String.IsNullOrEmpty(KeyIdentifier))
                 _KeyIdentifier.Append(KeyIdentifier);
             
@@ -397,15 +397,15 @@ namespace Commons.Crypto.Verba
             tagCheck_Status[] CheckInfo;
 
             IntPtr[] openKeys = new IntPtr[OpenKeyIDs.Length];
-            for (int i = 0; i < OpenKeyIDs.Length; i++)
-            {
-                var openKeyBuf = ExtractKey(BasePathToOpenKey, OpenKeyIDs[i]);
-                openKeys[i] = Marshal.AllocHGlobal(304);
-                Marshal.Copy(openKeyBuf, 0, openKeys[i], 304);
-            }
-            
             try
             {
+                for (int i = 0; i < OpenKeyIDs.Length; i++)
+                {
+                    var openKeyBuf = ExtractKey(BasePathToOpenKey, OpenKeyIDs[i]);
+                    openKeys[i] = Marshal.AllocHGlobal(304);
+                    Marshal.Copy(openKeyBuf, 0, openKeys[i], 304);
+                }
+            
                 byte StatusCount = 0;
                 // The status array is freed in the inner finally, and the key blocks in the outer
                 // one.
@@ -536,10 +536,11 @@ namespace Commons.Crypto.Verba
             // first.
             Array.Copy(Buffer, 0, signedBuffer, 0, Buffer.Length); // предыдущее значение сигнатуры копируем в начало буфера.
                 
-            // OutBufSize goes in as the message length; the whole array is returned without
-            // trimming to the size that comes back.
+            // OutBufSize goes in as the message length and comes back as the signed length, to
+            // which the array is cut.
             CheckLastError(VerbaAPI.SignMemEx(signedBuffer, ref OutBufSize, keyNameBuf));
             KeyName = keyNameBuf.ToString();
+            Array.Resize(ref signedBuffer, (int)OutBufSize);
             return signedBuffer;
         }
 
@@ -709,7 +710,7 @@ namespace Commons.Crypto.Verba
             if (!disposedValue)
             {
                 // If CryptoDone fails, the exception skips SignDone and disposedValue stays false,
-                // so a later call retries both. An exception here also leaves the finalizer.
+                // so a later call retries both. The finalizer does not let the exception out.
                 CheckLastError(VerbaAPI.CryptoDone());
                 CheckLastError(VerbaAPI.SignDone());
                 disposedValue = true;
@@ -717,7 +718,8 @@ namespace Commons.Crypto.Verba
         }
 
         ~VerbaCrypto() {
-            Dispose(false);
+            // An exception on the finalizer thread would end the process.
+            try { Dispose(false); } catch (VerbaException) { }
         }
         
         public void Dispose()

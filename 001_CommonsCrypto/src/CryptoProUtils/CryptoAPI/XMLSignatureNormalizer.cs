@@ -189,11 +189,11 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
 
       foreach (XmlAttribute itm in xmlnsAtrList)
       {
-        retValue.Append(itm.Name + "=\"" + itm.Value + "\" ");
+        retValue.Append(itm.Name + "=\"" + itm.Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace("\"", "&quot;") + "\" ");
       }
       foreach (XmlAttribute itm in otherAtrList)
       {
-        retValue.Append(itm.Name + "=\"" + itm.Value.Replace("\"", "&quot;") + "\" ");
+        retValue.Append(itm.Name + "=\"" + itm.Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace("\"", "&quot;") + "\" ");
       }
       if (retValue.Length > 0)
       {
