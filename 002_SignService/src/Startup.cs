@@ -17,7 +17,7 @@ namespace SignService
         public Startup(IConfiguration conf)
         {
             XmlSerializer ser = new XmlSerializer(typeof(ConfigOptions));
-            XmlReader reader = new XmlTextReader(new StringReader(conf["appConfig"])) { DtdProcessing = DtdProcessing.Prohibit };
+            XmlReader? reader = conf["appConfig"] is string appConfig ? new XmlTextReader(new StringReader(appConfig)) { DtdProcessing = DtdProcessing.Prohibit } : null;
             if (reader != null)
             {
                 AppConfiguration = (ConfigOptions)ser.Deserialize(reader);

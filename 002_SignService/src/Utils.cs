@@ -258,7 +258,7 @@ namespace SignService
                 {
                     foreach (StoreName name in Enum.GetValues(typeof(StoreName)))
                     {
-                        X509Store store = new X509Store(name, location);
+                        using X509Store store = new X509Store(name, location);
                         // Opening a store that does not exist throws and is not caught here.
                         store.Open(OpenFlags.ReadOnly);
                         foundCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, selectedCertificate,
@@ -316,7 +316,7 @@ namespace SignService
 
                 foreach (StoreName name in Enum.GetValues(typeof(StoreName)))
                 {
-                    X509Store store = new X509Store(name, StoreLocation.LocalMachine);
+                    using X509Store store = new X509Store(name, StoreLocation.LocalMachine);
                     store.Open(OpenFlags.ReadOnly);
 
                     // The name is matched in both Cyrillic and Latin spelling, because providers

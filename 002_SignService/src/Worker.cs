@@ -39,7 +39,7 @@ public class Worker : BackgroundService
                                 Program.Logger.Info(ex.Message);
                                 Program.Logger.Info($"Ошибка потока обработки {item.NameMailOption}");
                             }
-                            Thread.Sleep(new TimeSpan(0, 0, 30));
+                            stoppingToken.WaitHandle.WaitOne(new TimeSpan(0, 0, 30));
                         }
                     }));
                 }

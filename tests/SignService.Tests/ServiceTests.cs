@@ -24,6 +24,14 @@ public class ServiceTests
     }
 
     [Fact]
+    public void The_single_certificate_chosen_in_a_new_configuration_becomes_the_common_one()
+    {
+        var options = new ConfigOptions { SingleDeclarant = "THUMBPRINT" };
+        var common = Assert.Single(options.Declarants);
+        Assert.Equal(("", "THUMBPRINT"), (common.IdDeclarant, common.Certificates));
+    }
+
+    [Fact]
     public async Task GetToken_gives_a_token_for_the_password_only()
     {
         await using var service = await RunningService.Start(Options());

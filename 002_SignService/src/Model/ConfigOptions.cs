@@ -123,6 +123,7 @@ public class ConfigOptions : INotifyPropertyChanged
 
         set
         {
+            if (Declarants.Count == 0) Declarants.Add(new Declarant() { IdDeclarant = "", Certificates = "" });
             Declarants.SingleOrDefault(new Declarant() { IdDeclarant = "", Certificates = "" }).Certificates = value!;
             OnPropertyChanged("SingleDeclarant");
         }
@@ -193,7 +194,7 @@ public class ConfigOptions : INotifyPropertyChanged
                 }
                 try
                 {
-                    ServiceController sc = new ServiceController("SignService");
+                    using ServiceController sc = new ServiceController("SignService");
                     if (sc.CanStop)
                     {
                         sc.Stop();
@@ -210,7 +211,7 @@ public class ConfigOptions : INotifyPropertyChanged
                         if (sc.Status is ServiceControllerStatus.Running) _ = MessageBox.Show("Настройки сохранены. Служба перезапущена.");
                         else _ = MessageBox.Show("Настройки сохранены. Перезапустите службу вручную.");
                     }
-                    else _ = MessageBox.Show("Настройки сохранены. Перезапустите службу вручную.");
+                    else if (sc.Status is not ServiceControllerStatus.Running) _ = MessageBox.Show("Настройки сохранены. Перезапустите службу вручную.");
                 }
                 catch { _ = MessageBox.Show("Настройки сохранены. Перезапустите службу вручную."); }
                 ((Config)obj).Close();//не забываем закрыть окно
