@@ -372,7 +372,7 @@ namespace Commons.Crypto.CryptoProUtils {
         /// <summary>
         /// Получение значения хэш-функции
         /// </summary>
-        public static byte[] GetHashValue(string hashSource, string provider = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", int type = 75, int algorithmId = CryptoProAPI.CALG_GR3411) {
+        public static byte[] GetHashValue(string hashSource, string provider = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", int type = CryptoProAPI.PROV_GOST_2001_DH, int algorithmId = CryptoProAPI.CALG_GR3411) {
             byte[] hashValue = null;
 
             IntPtr cryptoProvider = IntPtr.Zero;
@@ -430,7 +430,7 @@ namespace Commons.Crypto.CryptoProUtils {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
             if (makeSessionKey) {
-                if (!MSCrypto.CryptGenKey(providerContext, 26142, CRYPT_EXPORTABLE, ref sessionKey)) {
+                if (!MSCrypto.CryptGenKey(providerContext, CryptoProAPI.CALG_G28147, CRYPT_EXPORTABLE, ref sessionKey)) {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
 

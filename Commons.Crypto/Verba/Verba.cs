@@ -825,19 +825,16 @@ namespace Commons.Crypto.Verba
     public struct tagCheck_Status
     {
         /// <summary>
-        /// 12 + 1 is NAME_LEN plus the terminating null. It is written as a literal because an
-        /// attribute argument here does not follow NAME_LEN, so changing the constant alone leaves
-        /// this size unchanged. ByValTStr stops at the first null and truncates to SizeConst - 1
-        /// characters when marshalling back.
+        /// NAME_LEN plus the terminating null. ByValTStr stops at the first null and truncates to
+        /// SizeConst - 1 characters when marshalling back.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 12 + 1)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = VerbaAPI.NAME_LEN + 1)]
         public String Name;
 
         /// <summary>
-        /// 120 + 1 is ALIAS_LEN plus the terminating null. As with Name, the literal must be kept
-        /// in step with the constant by hand.
+        /// ALIAS_LEN plus the terminating null.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 120 + 1)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = VerbaAPI.ALIAS_LEN + 1)]
         public String Alias;
 
         /// <summary>

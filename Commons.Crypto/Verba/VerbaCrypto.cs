@@ -111,7 +111,7 @@ namespace Commons.Crypto.Verba
             uint bufInOutSize = Convert.ToUInt32(Buffer.Length);                      // длина буфера
             // Output size is the input length plus 37 bytes plus 48 per recipient. For example,
             // 1000 bytes for 2 recipients gives 1000 + 37 + 96 = 1133 bytes.
-            byte[] encryptedBuffer = new byte[bufInOutSize + 37 + (48 * OpenKeyIDs.Length)]; // индекс + кол-во ключей2 * (размер буфера c заголовком)
+            byte[] encryptedBuffer = new byte[bufInOutSize + VerbaAPI.MEM_TITLE_LEN + (VerbaAPI.KEY_IN_FILE_LEN * OpenKeyIDs.Length)]; // индекс + кол-во ключей2 * (размер буфера c заголовком)
             
             if (SenderKeyID == null)
                 SenderKeyID = GetCurrID(true);
@@ -531,7 +531,7 @@ namespace Commons.Crypto.Verba
             // K - кол-во подписей в сообщении - FirstSignature ? 1 : 0
             // K*87 - размер заголовка подписи
             // Если необходимо переподписать сообщение, причем добавить еще подпись, то размер буфера на входе должен быть немного больше чем Buffer.Length + K*87 
-            var signedBuffer = new byte[Buffer.Length + 87 + (FirstSignature ? 11 : 0)];
+            var signedBuffer = new byte[Buffer.Length + VerbaAPI.FILE_SIGN_LEN + (FirstSignature ? VerbaAPI.SIGN_TAIL_LEN : 0)];
             // Signing works in place on this larger array, so the message has to be at its start
             // first.
             Array.Copy(Buffer, 0, signedBuffer, 0, Buffer.Length); // предыдущее значение сигнатуры копируем в начало буфера.

@@ -87,9 +87,9 @@ public class CryptoProTests
     }
 
     [Theory]
-    [InlineData("md_gost94", "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", 75, CryptoProAPI.CALG_GR3411)]
-    [InlineData("md_gost12_256", "Crypto-Pro GOST R 34.10-2012 Cryptographic Service Provider", 80, CryptoProAPI.CALG_GR3411_2012_256)]
-    [InlineData("md_gost12_512", "Crypto-Pro GOST R 34.10-2012 Strong Cryptographic Service Provider", 81, CryptoProAPI.CALG_GR3411_2012_512)]
+    [InlineData("md_gost94", "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", CryptoProAPI.PROV_GOST_2001_DH, CryptoProAPI.CALG_GR3411)]
+    [InlineData("md_gost12_256", "Crypto-Pro GOST R 34.10-2012 Cryptographic Service Provider", CryptoProAPI.PROV_GOST_2012_256, CryptoProAPI.CALG_GR3411_2012_256)]
+    [InlineData("md_gost12_512", "Crypto-Pro GOST R 34.10-2012 Strong Cryptographic Service Provider", CryptoProAPI.PROV_GOST_2012_512, CryptoProAPI.CALG_GR3411_2012_512)]
     public void GetHashValue_equals_openssl_dgst(string digest, string provider, int type, int algorithm)
     {
         string dir = Directory.CreateTempSubdirectory("hash").FullName;

@@ -1,5 +1,6 @@
 namespace Commons.Crypto.CryptoProUtils.CryptoAPI
 {
+  using Commons.Crypto.MSCryptoAPI;
   using Commons.XmlUtils;
   using System;
   using System.Linq;
@@ -112,28 +113,28 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         int provType = 0;
         switch (hashAlg)
         {
-          case "1.2.643.7.1.1.2.2":
+          case CryptoProAPI.szOID_CP_GOST_R3411_12_256:
             strDigestAlg = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256";
             strSignatureAlg = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256";
-            provType = 80;
+            provType = CryptoProAPI.PROV_GOST_2012_256;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Cryptographic Service Provider";
-            cryptApiProv = 32801;
+            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_256;
             break;
 
-          case "1.2.643.7.1.1.2.3":
+          case CryptoProAPI.szOID_CP_GOST_R3411_12_512:
             strDigestAlg = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512";
             strSignatureAlg = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-512";
-            provType = 81;
+            provType = CryptoProAPI.PROV_GOST_2012_512;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Strong Cryptographic Service Provider";
-            cryptApiProv = 32802;
+            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_512;
             break;
 
           default:
             strDigestAlg = "http://www.w3.org/2001/04/xmldsig-more#gostr3411";
             strSignatureAlg = "http://www.w3.org/2001/04/xmldsig-more#gostr34102001-gostr3411";
-            provType = 75;
+            provType = CryptoProAPI.PROV_GOST_2001_DH;
             cpProv = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider";
-            cryptApiProv = 32798;
+            cryptApiProv = CryptoProAPI.CALG_GR3411;
             break;
         }
 
@@ -317,21 +318,21 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
           case "http://www.w3.org/2001/04/xmldsig-more#gostr3411":
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411":
           case "http://www.w3.org/2001/04/xmldsig-more#gostr34102001-gostr3411":
-            cryptApiProv = 32798;
+            cryptApiProv = CryptoProAPI.CALG_GR3411;
             cpProv = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider";
-            provType = 75;
+            provType = CryptoProAPI.PROV_GOST_2001_DH;
             break;
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256":
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256":
-            cryptApiProv = 32801;
+            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_256;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Cryptographic Service Provider";
-            provType = 80;
+            provType = CryptoProAPI.PROV_GOST_2012_256;
             break;
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512":
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-512":
-            cryptApiProv = 32802;
+            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_512;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Strong Cryptographic Service Provider";
-            provType = 81;
+            provType = CryptoProAPI.PROV_GOST_2012_512;
             break;
           default:
             throw new Exception("Недопустимый SignatureMethod Algorithm" + currentHashAlg);
