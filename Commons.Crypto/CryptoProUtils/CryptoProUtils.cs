@@ -219,12 +219,12 @@ namespace Commons.Crypto.CryptoProUtils {
 
                     int authAttributeInfoLength = Marshal.SizeOf(typeof(CRYPT_ATTRIBUTE));
                     CRYPT_ATTRIBUTES authAttributes = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(authPtr.pointer, typeof(CRYPT_ATTRIBUTES));
-                    byte[] do1ByteArray = new byte[Marshal.SizeOf(typeof(CRYPT_ATTRIBUTE)) * authAttributes.cAttr];
-                    Marshal.Copy(authAttributes.rgAttr, do1ByteArray, 0, do1ByteArray.Length);
+                    byte[] authAttributesBytes = new byte[Marshal.SizeOf(typeof(CRYPT_ATTRIBUTE)) * authAttributes.cAttr];
+                    Marshal.Copy(authAttributes.rgAttr, authAttributesBytes, 0, authAttributesBytes.Length);
 
                     for (int i = 0; i < authAttributes.cAttr; i++) {//Ищем метку времени
                         using (StaticIntPtr SignAttrPtr = new StaticIntPtr(Marshal.AllocHGlobal(authAttributeInfoLength))) {
-                            Marshal.Copy(do1ByteArray, authAttributeInfoLength * i, SignAttrPtr.pointer, authAttributeInfoLength);
+                            Marshal.Copy(authAttributesBytes, authAttributeInfoLength * i, SignAttrPtr.pointer, authAttributeInfoLength);
                             CRYPT_ATTRIBUTE authAttribute = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(SignAttrPtr.pointer, typeof(CRYPT_ATTRIBUTE));
                             if (authAttribute.pszObjId == szOID_RSA_signingTime) {
                                 CRYPTOAPI_BLOB BlobData = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(authAttribute.rgValue, typeof(CRYPTOAPI_BLOB));
@@ -434,8 +434,8 @@ namespace Commons.Crypto.CryptoProUtils {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
 
-                var Padding = BitConverter.GetBytes(4);
-                if (!MSCrypto.CryptSetKeyParam(sessionKey, 4, Padding, 0)) {
+                var cipherMode = BitConverter.GetBytes(4);
+                if (!MSCrypto.CryptSetKeyParam(sessionKey, 4, cipherMode, 0)) {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
             }

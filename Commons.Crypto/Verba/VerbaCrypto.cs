@@ -506,13 +506,12 @@ namespace Commons.Crypto.Verba
             try
             {
                 CheckInfo = new tagCheck_Status[StatusCount];
-                IntPtr port = CheckInfoPointer;
-                // Despite its name, this holds the size of one tagCheck_Status, not of an Int32.
-                int int32Size = Marshal.SizeOf(typeof(tagCheck_Status));
+                IntPtr nextItemPointer = CheckInfoPointer;
+                int structSize = Marshal.SizeOf(typeof(tagCheck_Status));
                 for (int i = 0; i < StatusCount; ++i)
                 {
-                    CheckInfo[i] = (tagCheck_Status) Marshal.PtrToStructure(port, typeof(tagCheck_Status));
-                    port = IntPtr.Add(port, int32Size);
+                    CheckInfo[i] = (tagCheck_Status) Marshal.PtrToStructure(nextItemPointer, typeof(tagCheck_Status));
+                    nextItemPointer = IntPtr.Add(nextItemPointer, structSize);
                 }
                 return CheckInfo;
             }
@@ -686,12 +685,12 @@ namespace Commons.Crypto.Verba
             try
             {
                 CheckInfo = new tagCheck_Status[StatusCount];
-                IntPtr port = CheckInfoPointer;
-                int int32Size = Marshal.SizeOf(typeof(tagCheck_Status));
+                IntPtr nextItemPointer = CheckInfoPointer;
+                int structSize = Marshal.SizeOf(typeof(tagCheck_Status));
                 for (int i = 0; i < StatusCount; ++i)
                 {
-                    CheckInfo[i] = (tagCheck_Status) Marshal.PtrToStructure(port, typeof(tagCheck_Status));
-                    port = IntPtr.Add(port, int32Size);
+                    CheckInfo[i] = (tagCheck_Status) Marshal.PtrToStructure(nextItemPointer, typeof(tagCheck_Status));
+                    nextItemPointer = IntPtr.Add(nextItemPointer, structSize);
                 }
             }
             finally

@@ -91,8 +91,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
       X509Certificate2 srcCert = new X509Certificate2(CertificateSource);
       GC.SuppressFinalize(srcCert);
 
-      bool removeOnDispose;
-      cryptCert = CryptoProUtils.GetCertificateFromStorage(X509FindType.FindByThumbprint, srcCert.Thumbprint, out removeOnDispose);
+      cryptCert = CryptoProUtils.GetCertificateFromStorage(X509FindType.FindByThumbprint, srcCert.Thumbprint, out _);
       GC.SuppressFinalize(cryptCert);
 
       // Проверим наличие сертификата в хранилище.
@@ -109,7 +108,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         string strDigestAlg = null;
         string strSignatureAlg = null;
         string cpProv = null;
-        int cryptApiProv = 0;
+        int hashAlgorithmId = 0;
         int provType = 0;
         switch (hashAlg)
         {
@@ -118,7 +117,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
             strSignatureAlg = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256";
             provType = CryptoProAPI.PROV_GOST_2012_256;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Cryptographic Service Provider";
-            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_256;
+            hashAlgorithmId = CryptoProAPI.CALG_GR3411_2012_256;
             break;
 
           case CryptoProAPI.szOID_CP_GOST_R3411_12_512:
@@ -126,7 +125,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
             strSignatureAlg = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-512";
             provType = CryptoProAPI.PROV_GOST_2012_512;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Strong Cryptographic Service Provider";
-            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_512;
+            hashAlgorithmId = CryptoProAPI.CALG_GR3411_2012_512;
             break;
 
           default:
@@ -134,7 +133,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
             strSignatureAlg = "http://www.w3.org/2001/04/xmldsig-more#gostr34102001-gostr3411";
             provType = CryptoProAPI.PROV_GOST_2001_DH;
             cpProv = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider";
-            cryptApiProv = CryptoProAPI.CALG_GR3411;
+            hashAlgorithmId = CryptoProAPI.CALG_GR3411;
             break;
         }
 
@@ -184,7 +183,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
                     XMLSignatureNormalizer.NormalizeXMLDocument(
                         xmlSignature.DocumentElement.
                             SelectSingleNode("./Signature:Object", xmlSignatureNSManager).OuterXml),
-                    cpProv, provType, cryptApiProv))); // Установим хэш объекта подписи
+                    cpProv, provType, hashAlgorithmId))); // Установим хэш объекта подписи
 
         SearchAndSet(xmlSignature,
                 xmlSignatureNSManager,
@@ -194,7 +193,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
                     XMLSignatureNormalizer.NormalizeXMLDocument(
                         xmlSignature.DocumentElement.
                             SelectSingleNode("./Signature:KeyInfo", xmlSignatureNSManager).OuterXml),
-                    cpProv, provType, cryptApiProv))); // Установим хэш объекта KeyInfo
+                    cpProv, provType, hashAlgorithmId))); // Установим хэш объекта KeyInfo
 
 
         SearchAndSet(xmlSignature,
@@ -248,13 +247,12 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
       GC.SuppressFinalize(certDocSource);
 
       // Ищем сертификат в хранилище
-      bool removeOnDispose;
-      var certChainfinder = CryptoProUtils.GetCertificateFromStorage(X509FindType.FindByThumbprint, certDocSource.Thumbprint, out removeOnDispose);
+      var cryptCert = CryptoProUtils.GetCertificateFromStorage(X509FindType.FindByThumbprint, certDocSource.Thumbprint, out _);
 
       // Проверим наличие сертификата в хранилище.
-      CryptoProUtils.CheckCertificateValidity(certChainfinder, DateToCheck ?? DateTime.Today, CheckTrustedChain);
+      CryptoProUtils.CheckCertificateValidity(cryptCert, DateToCheck ?? DateTime.Today, CheckTrustedChain);
 
-      return CryptoProUtils.SignFile(DocumentSource, certChainfinder, false, true, null);
+      return CryptoProUtils.SignFile(DocumentSource, cryptCert, false, true, null);
     }
 
     /// <summary>
@@ -311,26 +309,26 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
 
         string cpProv = null;
         int provType = 0;
-        int cryptApiProv = 0;
+        int hashAlgorithmId = 0;
         switch (currentHashAlg)
         {
           // Устанавливаем провайдер по умолчанию (для совместимости с ГОСТ Р 34.11-1994).
           case "http://www.w3.org/2001/04/xmldsig-more#gostr3411":
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411":
           case "http://www.w3.org/2001/04/xmldsig-more#gostr34102001-gostr3411":
-            cryptApiProv = CryptoProAPI.CALG_GR3411;
+            hashAlgorithmId = CryptoProAPI.CALG_GR3411;
             cpProv = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider";
             provType = CryptoProAPI.PROV_GOST_2001_DH;
             break;
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256":
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256":
-            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_256;
+            hashAlgorithmId = CryptoProAPI.CALG_GR3411_2012_256;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Cryptographic Service Provider";
             provType = CryptoProAPI.PROV_GOST_2012_256;
             break;
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512":
           case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-512":
-            cryptApiProv = CryptoProAPI.CALG_GR3411_2012_512;
+            hashAlgorithmId = CryptoProAPI.CALG_GR3411_2012_512;
             cpProv = "Crypto-Pro GOST R 34.10-2012 Strong Cryptographic Service Provider";
             provType = CryptoProAPI.PROV_GOST_2012_512;
             break;
@@ -392,7 +390,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         string calcHashValue = Convert.ToBase64String(CryptoProUtils.GetHashValue(
                                                             XMLSignatureNormalizer.NormalizeXMLDocument(
                                                                 srcDoc.DocumentElement.SelectSingleNode("./Signature:KeyInfo", currentNSMgr).OuterXml),
-                                                            cpProv, provType, cryptApiProv));
+                                                            cpProv, provType, hashAlgorithmId));
 
         // Проверяем хэш KeyInfo в подписи
         string strHashValue = srcDoc.DocumentElement.
@@ -406,7 +404,7 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         calcHashValue = Convert.ToBase64String(CryptoProUtils.GetHashValue(
                                                         XMLSignatureNormalizer.NormalizeXMLDocument(
                                                             srcDoc.DocumentElement.SelectSingleNode("./Signature:Object", currentNSMgr).OuterXml),
-                                                        cpProv, provType, cryptApiProv));
+                                                        cpProv, provType, hashAlgorithmId));
 
         // Проверяем хэш Object в подписи
         strHashValue = srcDoc.DocumentElement.

@@ -99,12 +99,12 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
     private static void DoCopyNodes(XmlNode srcRootNode, XmlNode destRootNode)
     {
       var attributes = new List<XmlAttribute>();
-      var notAttributes = new List<XmlAttribute>();
+      var notPrefixedAttributes = new List<XmlAttribute>();
       foreach (XmlNode currentNode in srcRootNode.ChildNodes)
       {
         if (currentNode.NodeType == XmlNodeType.Element)
         {
-          SortNodeContent(currentNode, attributes, notAttributes);
+          SortNodeContent(currentNode, attributes, notPrefixedAttributes);
           int nsCount = 0;
           bool useNamespace = false;
           string nodeNamespace = null;
@@ -127,17 +127,17 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
             name = "n" + (nsCount + 1).ToString() + ":";
           }
           var nextRoot = destRootNode.AddChild(name + currentNode.LocalName, nodeNamespace, GetNodeText(currentNode, false));
-          foreach (XmlAttribute itm in notAttributes)
+          foreach (XmlAttribute itm in notPrefixedAttributes)
           {
             nextRoot.AddAttribute(null, itm.LocalName, null, itm.Value);
           }
 
-          int i2 = 1;
+          int prefixNumber = 1;
           for (int i = 0; i < attributes.Count; i++)
           {
-            nextRoot.AddAttribute("n" + i2.ToString(), attributes[i].LocalName, attributes.Count > 0 ? attributes[i].NamespaceURI : null, attributes[i].Value);
+            nextRoot.AddAttribute("n" + prefixNumber.ToString(), attributes[i].LocalName, attributes.Count > 0 ? attributes[i].NamespaceURI : null, attributes[i].Value);
             if (i >= attributes.Count - 1 || !(attributes[i].NamespaceURI == attributes[i + 1].NamespaceURI))
-              ++i2;
+              ++prefixNumber;
           }
           // Рекурсия для потомков.
           DoCopyNodes(currentNode, nextRoot);
