@@ -3,7 +3,6 @@ using NLog;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using NLog.Web;
 using System.ServiceProcess;
-using System.Xml.Serialization;
 using SignService.Model;
 using System.Collections.Generic;
 using SignService.Properties;
@@ -30,9 +29,8 @@ namespace SignService
             Host.CreateDefaultBuilder().UseNLog().UseWindowsService()
                 .ConfigureAppConfiguration((context, configuration) =>
                 {
-                    string p = Path.Combine(context.HostingEnvironment.ContentRootPath, "config.sc");
-                    XmlSerializer ser = new XmlSerializer(typeof(ConfigOptions));
-                    configuration.AddInMemoryCollection(new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("appConfig", Utils.FromAes256(File.ReadAllBytes(p))) });
+                    string configPath = Path.Combine(context.HostingEnvironment.ContentRootPath, "config.sc");
+                    configuration.AddInMemoryCollection(new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("appConfig", Utils.FromAes256(File.ReadAllBytes(configPath))) });
                 })
                 .ConfigureWebHostDefaults(webBuilder =>
                 {

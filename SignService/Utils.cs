@@ -88,13 +88,11 @@ namespace SignService
 
             string text = "";
 
-            byte[] encrypted =  message;
-
             // Create a decryptor to perform the stream transform.
             var decryptor = myAes.CreateDecryptor(myAes.Key, myAes.IV);
 
             // Create the streams used for decryption.
-            using (var msDecrypt = new MemoryStream(encrypted))
+            using (var msDecrypt = new MemoryStream(message))
             {
                 using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                 {
@@ -343,7 +341,7 @@ namespace SignService
             catch (Exception e)
             {
                 Program.Logger.Error("Ошибка поиска сертификатов");
-                Program.Logger.Error(e.Message.ToString());
+                Program.Logger.Error(e.Message);
                 Program.Logger.Error(e.InnerException?.Message);
                 return new X509Certificate2Collection();
             }
@@ -359,23 +357,23 @@ namespace SignService
 
             var collection = filteredCertificates.OfType<X509Certificate2>();
 
-            var s = (from c in collection
+            var bySubject = (from c in collection
                      select new Tuple<string, X509Certificate2>(c.Subject, c)).ToList();
 
-            s = s.OrderBy(t => t.Item1).ToList();
+            bySubject = bySubject.OrderBy(t => t.Item1).ToList();
 
             // Keyed by thumbprint so that a certificate found in several stores appears once;
             // Dictionary enumeration order is not guaranteed, even though entries were added in
             // subject order.
-            var sortedCollection = new Dictionary<string, X509Certificate2>();
+            var byThumbprint = new Dictionary<string, X509Certificate2>();
 
-            foreach (var kvp in s)
+            foreach (var kvp in bySubject)
             {
                 string key = kvp.Item2.Thumbprint;
-                sortedCollection[key] = kvp.Item2;
+                byThumbprint[key] = kvp.Item2;
             }
 
-            var result = sortedCollection.Select(x =>
+            var result = byThumbprint.Select(x =>
             {
                 // Subjects are split on commas and semicolons, so a value that contains a comma is
                 // cut into pieces.
@@ -384,39 +382,39 @@ namespace SignService
                                    select part.Trim())
                                    .ToArray();
 
-                var ss = new Dictionary<string, string>();
+                var subjectFields = new Dictionary<string, string>();
                 foreach (string token in tokens)
                 {
                     int index = token.IndexOf('=');
                     if (index < 0)
                         continue;
-                    ss[token.Substring(0, index)] = token.Substring(index + 1);
+                    subjectFields[token.Substring(0, index)] = token.Substring(index + 1);
                 }
 
                 var sb = new StringBuilder();
-                if (ss.ContainsKey("SN") && ss.ContainsKey("G"))
+                if (subjectFields.ContainsKey("SN") && subjectFields.ContainsKey("G"))
                 {
-                    sb.Append(ss["SN"] + " " + ss["G"]);
+                    sb.Append(subjectFields["SN"] + " " + subjectFields["G"]);
                 }
 
-                if (ss.ContainsKey("ИНН"))
+                if (subjectFields.ContainsKey("ИНН"))
                 {
-                    sb.Append($"({ss["ИНН"]})");
+                    sb.Append($"({subjectFields["ИНН"]})");
                 }
 
-                if (ss.ContainsKey("CN"))
+                if (subjectFields.ContainsKey("CN"))
                 {
                     // A line break is added only when the text built so far is longer than 5
                     // characters.
                     if (sb.Length > 5)
                         sb.AppendLine();
-                    sb.Append(ss["CN"]);
+                    sb.Append(subjectFields["CN"]);
                 }
 
                 // This subject key is an OID and is looked up by its dotted form.
-                if (ss.ContainsKey("1.2.643.100.4"))
+                if (subjectFields.ContainsKey("1.2.643.100.4"))
                 {
-                    sb.Append($"({ss["1.2.643.100.4"]})");
+                    sb.Append($"({subjectFields["1.2.643.100.4"]})");
                 }
 
                 var entry = new Tuple<string, string>(x.Key, sb.ToString());
@@ -430,8 +428,8 @@ namespace SignService
         public static XElement SignDocument(XElement xDoc, byte[] certificateBytes = null)
         {
             // Signing aborts when this named CryptoPro provider fails its check.
-            var signResultSuccess = CryptoProUtils.CheckCryptoProProvider("Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider");
-            if (signResultSuccess)
+            var cryptoProInstalled = CryptoProUtils.CheckCryptoProProvider("Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider");
+            if (cryptoProInstalled)
             {
                 string xContent = xDoc?.ToString();
                 if (!string.IsNullOrWhiteSpace(xContent) && certificateBytes != null)

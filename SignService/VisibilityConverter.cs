@@ -9,19 +9,19 @@ namespace SignService
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var secondValue = parameter as string;
+            var mode = parameter as string;
             var stringValue = value as string;
 
             // A missing or empty mode string yields null for every value, so the binding gets no
             // visibility at all.
-            if (string.IsNullOrEmpty(secondValue))
+            if (string.IsNullOrEmpty(mode))
                 return null;
 
             // Non-bool values, including null, are matched only against the null/empty modes; a
             // bool value reaches only the bool modes.
             if (!(value is bool))
             {
-                switch (secondValue)
+                switch (mode)
                 {
                     case "HiddenOnNull":
                         return value != null ? Visibility.Visible : Visibility.Hidden;
@@ -46,7 +46,7 @@ namespace SignService
             var boolValue = (bool)value;
 
             // Unknown mode names fall through to null rather than a default visibility.
-            switch (secondValue)
+            switch (mode)
             {
                 case "Hidden":
                     return boolValue ? Visibility.Visible : Visibility.Hidden;

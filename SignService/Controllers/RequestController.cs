@@ -27,10 +27,10 @@ public class RequestController : Controller
         using (MemoryStream ms = new MemoryStream())
         {
             Request.Body.CopyToAsync(ms).Wait();
-            string s = Encoding.UTF8.GetString(ms.ToArray());
+            string message = Encoding.UTF8.GetString(ms.ToArray());
             Program.Logger.Info($"Принято сообщение от {Request.HttpContext.Connection.RemoteIpAddress}");
-            string _signMessage = ProcessMessageUtils.GetSignedMessage(s, startConfig); //высер сообщения.
-            if (string.IsNullOrEmpty(_signMessage))
+            string signedMessage = ProcessMessageUtils.GetSignedMessage(message, startConfig); //высер сообщения.
+            if (string.IsNullOrEmpty(signedMessage))
             {
                 Program.Logger.Error($"Пустое сообщение на выходе подписи");
                 return Problem("Пустое сообщение на выходе подписи", statusCode: 418);
@@ -38,7 +38,7 @@ public class RequestController : Controller
             else
             {
                 Program.Logger.Info($"Клиенту {Request.HttpContext.Connection.RemoteIpAddress} отправляется подписанное сообщение");
-                return Ok(_signMessage);
+                return Ok(signedMessage);
             }
         }
     }
