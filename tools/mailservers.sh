@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Real mail servers from Debian for SignService's mail job, on 127.0.0.1 only: Dovecot (IMAP 10143,
+# Real mail servers from Debian for SignService's mail workers, on 127.0.0.1 only: Dovecot (IMAP 10143,
 # POP3 10110; plain logins, users from a passwd-file) serving the mailboxes, and Postfix (SMTP 10025)
 # delivering mail for @signservice.test into them. Everything lives in one folder (MAILSERVERS_DIR,
 # default /tmp/signservice-mail, emptied at each start); the system's own configuration is left alone.

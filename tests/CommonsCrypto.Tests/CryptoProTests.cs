@@ -10,7 +10,7 @@ using Xunit;
 namespace CommonsCrypto.Tests;
 
 /// <summary>
-/// The CryptoPro jobs (C1-C7) through the CryptoAPI stand-in (stubs/cryptoapi), on GOST certificates made by openssl.
+/// The CryptoPro part of Commons.Crypto through the CryptoAPI stand-in (stubs/cryptoapi), on GOST certificates made by openssl.
 /// </summary>
 public class CryptoProTests
 {
@@ -19,7 +19,7 @@ public class CryptoProTests
     [Fact]
     public void A_signed_XML_document_verifies_and_a_changed_forged_expired_or_unsigned_one_is_refused()
     {
-        var certificate = TestCertificates.MakeGost("C1 signer");
+        var certificate = TestCertificates.MakeGost("XML signer");
 
         string signed = SignatureUtils.SignXMLDocument(Document, certificate.RawData);
         Assert.Equal(Document, Encoding.UTF8.GetString(SignatureUtils.VerifyXMLSignature(Encoding.UTF8.GetBytes(signed))));
@@ -36,7 +36,7 @@ public class CryptoProTests
         var unsigned = Assert.Throws<EDocumentBadFormed>(() => SignatureUtils.VerifyXMLSignature(Document));
         Assert.IsType<EDocumentNotSigned>(unsigned.InnerException);
 
-        var keyless = TestCertificates.MakeGost("C1 no key", install: false);
+        var keyless = TestCertificates.MakeGost("XML signer without key", install: false);
         TestCertificates.AddToStore(keyless);
         Assert.Throws<Win32Exception>(() => SignatureUtils.SignXMLDocument(Document, keyless.RawData));
     }
@@ -44,7 +44,7 @@ public class CryptoProTests
     [Fact]
     public void A_detached_signature_checks_against_its_content_only()
     {
-        var certificate = TestCertificates.MakeGost("C3 signer");
+        var certificate = TestCertificates.MakeGost("Detached signer");
 
         byte[] signature = SignatureUtils.GetSignXMLDocument(Document, certificate.RawData);
         Assert.True(CryptoProUtils.VerifyFileParts(signature, Document, ref certificate));
@@ -54,7 +54,7 @@ public class CryptoProTests
     [Fact]
     public void The_signing_time_of_a_signature_reads_back_and_is_absent_without_one()
     {
-        var certificate = TestCertificates.MakeGost("C4 signer");
+        var certificate = TestCertificates.MakeGost("Signing time signer");
         var time = new DateTime(2025, 3, 14, 15, 9, 26, DateTimeKind.Local);
         byte[] content = Encoding.UTF8.GetBytes(Document);
         IntPtr context = IntPtr.Zero;
@@ -74,9 +74,9 @@ public class CryptoProTests
     [Fact]
     public void A_document_encoded_for_a_holder_decodes_with_that_holders_key_only()
     {
-        var sender = TestCertificates.MakeGost("C5 sender");
-        var recipient = TestCertificates.MakeGost("C5 recipient");
-        var stranger = TestCertificates.MakeGost("C5 stranger");
+        var sender = TestCertificates.MakeGost("Encryption sender");
+        var recipient = TestCertificates.MakeGost("Encryption recipient");
+        var stranger = TestCertificates.MakeGost("Encryption stranger");
         byte[] source = Encoding.UTF8.GetBytes(Document);
 
         CryptoProUtils.EncodeDocument(source, sender, recipient, out byte[] encoded, out byte[] sessionKey);

@@ -7,7 +7,7 @@ using Xunit;
 namespace CommonsCrypto.Tests;
 
 /// <summary>
-/// Verba jobs V1-V5 through VerbaCrypto on the stand-in stubs/verba. Its sessions are the process's, so
+/// The Verba part of Commons.Crypto through VerbaCrypto on the stand-in stubs/verba. Its sessions are the process's, so
 /// every Verba test is in this class, whose tests xunit runs one at a time. Keys are made as the stand-in
 /// keeps them (stubs/verba/verba.c): holders A, B, C of series 000001, each a folder with its secret keys,
 /// their public keys in one directory.
