@@ -417,9 +417,7 @@ namespace SignService
                     sb.Append($"({subjectFields["1.2.643.100.4"]})");
                 }
 
-                var entry = new Tuple<string, string>(x.Key, sb.ToString());
-
-                return entry;
+                return new Tuple<string, string>(x.Key, sb.ToString());
             });
 
             return result.ToList();

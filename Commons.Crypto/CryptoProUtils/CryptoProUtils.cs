@@ -149,9 +149,7 @@ namespace Commons.Crypto.CryptoProUtils {
                 signer1.rgAuthAttr = AuthAttributesPtr.pointer;
             }
 
-            CMSG_SIGNER_ENCODE_INFO[] signers = new CMSG_SIGNER_ENCODE_INFO[1];
-            signers[0] = signer1;
-            using (StaticIntPtr signerIntPtr = new StaticIntPtr(StructToPtr(signers[0]))) {
+            using (StaticIntPtr signerIntPtr = new StaticIntPtr(StructToPtr(signer1))) {
                 CMSG_SIGNED_ENCODE_INFO signedEncodeInfo = new CMSG_SIGNED_ENCODE_INFO {
                     cbSize = Marshal.SizeOf(typeof(CMSG_SIGNED_ENCODE_INFO)),
                     cSigners = 1,

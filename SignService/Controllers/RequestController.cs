@@ -76,8 +76,7 @@ public class RequestController : Controller
                 new Claim(ClaimTypes.Name, "SignClient"),
                 new Claim(ClaimTypes.Role, "SignClient")
             };
-            ClaimsIdentity claimsIdentity = new ClaimsIdentity(claims, "Token", ClaimTypes.Name, ClaimTypes.Role);
-            return claimsIdentity;
+            return new ClaimsIdentity(claims, "Token", ClaimTypes.Name, ClaimTypes.Role);
         }
         return null;
     }

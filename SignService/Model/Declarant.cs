@@ -31,7 +31,7 @@ public class Declarant : INotifyPropertyChanged
     /// </summary>
     public string Certificates
     {
-        get => _certificates?.ToUpper() ?? null;
+        get => _certificates?.ToUpper();
         set
         {
             _certificates = value;

@@ -87,11 +87,10 @@ namespace Commons.Crypto.CryptoProUtils.CryptoAPI
         throw new Exception("Система CryptoPro CSP не установлена или повреждена");
       }
 
-      X509Certificate2 cryptCert = null;
       X509Certificate2 srcCert = new X509Certificate2(CertificateSource);
       GC.SuppressFinalize(srcCert);
 
-      cryptCert = CryptoProUtils.GetCertificateFromStorage(X509FindType.FindByThumbprint, srcCert.Thumbprint, out _);
+      X509Certificate2 cryptCert = CryptoProUtils.GetCertificateFromStorage(X509FindType.FindByThumbprint, srcCert.Thumbprint, out _);
       GC.SuppressFinalize(cryptCert);
 
       // Проверим наличие сертификата в хранилище.
