@@ -461,11 +461,12 @@ static W sign(const B *data, size_t n, B *rec, char *name)   /* a signature, and
 }
 static W sign_in(B *b, size_t *n, char *name)   /* signs in place: b has room for SIG + TAIL bytes more */
 {
-    key *k; size_t dl; int c = signs(b, *n, &dl); B tail[TAIL]; W e = own('S', &k);
+    key *k; size_t dl, at = *n; int c = signs(b, *n, &dl); B tail[TAIL]; W e = own('S', &k);
     if (e || c == 255) return e ? e : E_PARAM;
-    if (c) { memcpy(tail, b + *n - TAIL, TAIL); *n -= TAIL; }
-    else { dl = *n; memcpy(tail, "VbSIGN", 6); put32(tail + 7, dl); }
-    tail[6] = c + 1; sign(b, dl, b + *n, name); memcpy(b + *n + SIG, tail, TAIL); *n += SIG + TAIL;
+    if (c) { memcpy(tail, b + at - TAIL, TAIL); at -= TAIL; }
+    else { dl = at; memcpy(tail, "VbSIGN", 6); put32(tail + 7, dl); }
+    if ((e = sign(b, dl, b + at, name))) return e;
+    tail[6] = c + 1; memcpy(b + at + SIG, tail, TAIL); *n = at + SIG + TAIL;
     return 0;
 }
 static W sign_separate(const B *data, size_t n, B *s, char *name)
